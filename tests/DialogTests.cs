@@ -83,13 +83,14 @@ namespace TaskCheckSetup.Tests
         }
 
         /// <summary>
-        /// Waits for a box of the setup, presses the key, then waits until that box is gone, so
-        /// that the next key goes to the next box.
+        /// Waits for a box of the setup, gives it the focus (there is no window manager to do so),
+        /// presses the key, then waits until that box is gone, so that the next key goes to the
+        /// next box.
         /// </summary>
         private static void Answer(string key)
         {
             string box = Xdotool("search", "--sync", "--onlyvisible", "--name", "TaskCheck Setup").Split('\n')[0];
-            Xdotool("key", key);
+            Xdotool("windowfocus", "--sync", box, "key", key);
             Stopwatch waited = Stopwatch.StartNew();
             while (Xdotool("search", "--onlyvisible", "--name", "TaskCheck Setup").Contains(box))
             {
