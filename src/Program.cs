@@ -204,8 +204,9 @@ namespace TaskCheckSetup
         {
             string home = ProjectHome;
             // When the home is the installation folder, these folders are the live working data
-            // and must stay. The comparison is a plain string match, ignoring case only.
-            if (string.Equals(home, InstallDir, StringComparison.OrdinalIgnoreCase))
+            // and must stay. Both paths are compared as full paths without a trailing separator,
+            // ignoring case, so that another spelling of the same folder still matches.
+            if (string.Equals(Path.GetFullPath(home).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(InstallDir).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }

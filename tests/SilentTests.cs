@@ -92,6 +92,11 @@ namespace TaskCheckSetup.Tests
                 Assert.Equal(0, run.Run("--silent"));
                 Assert.True(File.Exists(Path.Combine(run.InstallDir, "data", "readme.txt")));
                 Assert.Contains("Arguments=--home \"" + run.InstallDir + "\"\r\n", run.StartMenuFile("TaskCheck.lnk"));
+
+                // A home that names InstallDir with a trailing separator is InstallDir too.
+                File.WriteAllText(Path.Combine(run.InstallDir, "taskcheck_home.txt"), run.InstallDir + Path.DirectorySeparatorChar);
+                Assert.Equal(0, run.Run("--silent"));
+                Assert.True(File.Exists(Path.Combine(run.InstallDir, "data", "readme.txt")));
             }
         }
 
